@@ -34,8 +34,8 @@ namespace GooOnline {
 		int state = STATE_MENUIDLE;
 		int id; // Our ID that the server set for us
 		/// <summary>
-		/// Counts from the packet-id byte onward. It is reset to 0 only after a whole packet has
-		/// been handed to its handler.
+		/// Counts from the packet-id byte onward. It is reset to 0 after a whole packet has been
+		/// handed to its handler, and on each connect.
 		/// </summary>
 		int nPacketReceived; // How many bytes of a single server packet we've received
 		Socket socket;
@@ -75,7 +75,9 @@ namespace GooOnline {
 
 			// Connect and wait for the result
 			connectEvent.Reset();
-			socket.BeginConnect(new IPEndPoint(IPAddress.Parse(r.address), r.port), onConnect, socket);
+			// SERVER_ADDRESS, when set, takes the place of the region's address.
+			string address = Environment.GetEnvironmentVariable("SERVER_ADDRESS") ?? r.address;
+			socket.BeginConnect(new IPEndPoint(IPAddress.Parse(address), r.port), onConnect, socket);
 			connectEvent.WaitOne(20*1000);
 
 			// onConnect sets STATE_MENUCONNECTING only when EndConnect succeeds. A timeout or
@@ -83,6 +85,11 @@ namespace GooOnline {
 			if(state != STATE_MENUCONNECTING) { // Connecting changes state, only need to return on fail
 				return false;
 			}
+
+			// A packet cut off by the last disconnect is not carried into this connection.
+			cpacket = -1;
+			cpacketSize = -1;
+			nPacketReceived = 0;
 
 			// Every packet read starts with 2 bytes: the packet id plus either the size byte or
 			// the first payload byte.
@@ -103,6 +110,10 @@ namespace GooOnline {
 		}
 
 		public void MapLoaded() {
+			// Each map has a new player, so the colour is applied again
+			Player.player.color = color;
+			Player.player.UpdateColor();
+
 			// Add player and enter world
 			GameMenu.gameMenu.HideLoadingScreen();
 			state = STATE_INWORLD;
@@ -383,7 +394,7 @@ namespace GooOnline {
 		}
 
 		/// <summary>
-		/// dep == -1 means a player was eaten (oep). Otherwise oep == -1 means goo drop dep was
+		/// oep != -1 means a player was eaten (oep). Otherwise dep != -1 means goo drop dep was
 		/// eaten. Otherwise AI aeid was eaten. The eater eid gains that mass.
 		/// </summary>
 		void consumeGooPacket(byte[] pdata) {
@@ -396,7 +407,7 @@ namespace GooOnline {
 			OnlinePlayer e = Game.game.GetOnlinePlayer(eid);
 			float mass = 0f;
 
-			if(dep == -1) {
+			if(oep != -1) {
 				// Was a player
 				if(oep == id) {
 					// We were consumed
@@ -420,7 +431,7 @@ namespace GooOnline {
 						GameMenu.gameMenu.AddChatMessage("<b>"+e.username+"</b> consumed <b>"+o.username+"</b>!\n");
 					}
 				}
-			} else if(oep == -1) {
+			} else if(dep != -1) {
 				// GooDrop
 				GooDrop g = Game.game.GetGooDrop(dep);
 
@@ -499,7 +510,7 @@ namespace GooOnline {
 			OnlineAI e = Game.game.GetOnlineAI(eid);
 			float mass = 0f;
 
-			if(dep == -1) {
+			if(oep != -1) {
 				// Was a player
 				if(oep == id) {
 					// We were consumed
@@ -518,7 +529,7 @@ namespace GooOnline {
 					o.mass = 0f;
 					o.hasMass = true;
 				}
-			} else if(oep == -1) {
+			} else if(dep != -1) {
 				// GooDrop
 				GooDrop g = Game.game.GetGooDrop(dep);
 
@@ -598,6 +609,10 @@ namespace GooOnline {
 		public void Disconnect(bool abrupt) {
 			// The previous state is kept so the message reflects where the connection failed.
 			int _s = state;
+			// A late error from a connection already closed changes nothing, so its message stays.
+			if(abrupt && _s == STATE_MENUIDLE) {
+				return;
+			}
 			state = STATE_MENUIDLE;
 
 			try {

@@ -831,6 +831,11 @@ namespace GooOnline {
         /// </summary>
         public static void GoMainMenu(string msg) {
             gameToMenuMessage = msg;
+            // Before any map has loaded there is no live Game, so the main menu reloads itself.
+            if (game == null) {
+                MainMenu.mainMenu.loadSceneId = 0;
+                return;
+            }
             // The scene change itself is deferred to Update.
             game.goMainMenu = true;
         }

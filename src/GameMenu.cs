@@ -232,6 +232,7 @@ namespace GooOnline {
         /// </summary>
         public void ToggleSound() {
             sound = !sound;
+            saveToggles();
 
             // An X marks the option as turned off.
             soundBtnText.text = "[" + (sound ? " " : "X") + "] SOUND";
@@ -243,6 +244,7 @@ namespace GooOnline {
         /// </summary>
         public void ToggleMusic() {
             music = !music;
+            saveToggles();
 
             musicBtnText.text = "[" + (music ? " " : "X") + "] MUSIC";
 
@@ -256,6 +258,15 @@ namespace GooOnline {
             } else {
                 mapTrack.Stop();
             }
+        }
+
+
+        /// <summary>
+        /// Stores both toggles (1 on, 0 off) for Start to load in the next game.
+        /// </summary>
+        private void saveToggles() {
+            PlayerPrefs.SetInt("sound", sound ? 1 : 0);
+            PlayerPrefs.SetInt("music", music ? 1 : 0);
         }
 
 
