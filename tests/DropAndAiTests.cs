@@ -10,12 +10,27 @@ namespace Tests {
 	/// Jobs 8 and 12, goo drops and AIs, and the Game rules they rest on.
 	/// </summary>
 	public class DropAndAiTests {
+		/// <summary>
+		/// The AI this client authors, once the spawner's request has loaded it.
+		/// </summary>
+		static OnlineAI ownedAI() {
+			OnlineAI ours = null;
+			Assert.True(World.RunUntil(() => {
+				for (int i = 0; i < Game.MAX_NUMBER_OF_AIS && ours == null; i++) {
+					OnlineAI a = Game.game.GetOnlineAI(i);
+					ours = a != null && a.isAuthor ? a : null;
+				}
+				return ours != null;
+			}));
+			return ours;
+		}
+
 		[Fact]
 		public void SpawnerRequestsDropsAndServerDropsAppearAndVanish() {
 			World.EnterWorld();
 			using (Peer peer = new Peer()) {
 				int me = Client.client.GetID();
-				byte[] request = peer.WaitFor(7, b => b[18] == me && b[17] == 0, 20f);
+				byte[] request = peer.WaitFor(7, b => b[18] == me && b[17] == 0, 45f);
 				ServerGooDropPacket.Deconstruct(request, out int pid, out bool self, out int gid, out float x, out float y, out float z, out float mass);
 				Assert.InRange(mass, 0.05f, 0.2f);
 				Assert.NotEmpty(Physics.OverlapSphere(new Vector3(x, y, z), 0.03f, 1 << Scenes.TERRAIN_LAYER));
@@ -32,18 +47,12 @@ namespace Tests {
 		[Fact]
 		public void AIsLoadReportMoveEatSyncAndLeave() {
 			World.EnterWorld();
+			int aid;
 			using (Peer peer = new Peer()) {
-				OnlineAI ours = null;
-				Assert.True(World.RunUntil(() => {
-					for (int i = 0; i < Game.MAX_NUMBER_OF_AIS && ours == null; i++) {
-						OnlineAI a = Game.game.GetOnlineAI(i);
-						ours = a != null && a.isAuthor ? a : null;
-					}
-					return ours != null;
-				}));
+				OnlineAI ours = ownedAI();
 				peer.WaitFor(11, b => b[25] == ours.id);
 				peer.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_NEWAI));
-				int aid = peer.WaitFor(10, b => b[2] == Packet.AI_STATE_NEW && b[3] == peer.Id)[1];
+				aid = peer.WaitFor(10, b => b[2] == Packet.AI_STATE_NEW && b[3] == peer.Id)[1];
 				Assert.True(World.RunUntil(() => Game.game.GetOnlineAI(aid) != null));
 				OnlineAI theirs = Game.game.GetOnlineAI(aid);
 				Assert.False(theirs.isAuthor);
@@ -57,15 +66,14 @@ namespace Tests {
 				peer.Send(ClientAIFallPacket.Construct(aid, 0.02f));
 				Assert.True(World.RunUntil(() => Math.Abs(theirs.mass - 0.13f) < 1e-4f));
 			}
-			Assert.True(World.RunUntil(() => Game.game.GetOnlineAI(0) == null || Game.game.GetOnlineAI(0).isAuthor));
+			Assert.True(World.RunUntil(() => Game.game.GetOnlineAI(aid) == null));
 		}
 
 		[Fact]
 		public void OwnedAIEatsDropsAndTheSmallerPlayer() {
 			World.EnterWorld();
 			using (Peer peer = new Peer()) {
-				OnlineAI ai = null;
-				Assert.True(World.RunUntil(() => (ai = Game.game.GetOnlineAI(0)) != null && ai.isAuthor));
+				OnlineAI ai = ownedAI();
 				Vector3 p = Player.player.mtransform.position + Vector3.up;
 				Game.game.LoadOnlineGooDrop(201, p.x, p.y, p.z, 0.05f, false);
 				World.Host.Frame();

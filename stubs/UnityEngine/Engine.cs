@@ -36,8 +36,7 @@ namespace UnityEngine {
 
 	public enum CursorLockMode {
 		None,
-		Locked,
-		Confined
+		Locked
 	}
 
 	public static class Cursor {
@@ -67,6 +66,7 @@ namespace UnityEngine {
 	/// </summary>
 	public static class PlayerPrefs {
 		static Dictionary<string, int> values;
+		static string loadedFrom;
 
 		/// <summary>
 		/// For the host: the file the preferences are kept in.
@@ -88,8 +88,6 @@ namespace UnityEngine {
 			}
 			return values;
 		}
-
-		static string loadedFrom;
 
 		public static bool HasKey(string key) => load().ContainsKey(key);
 

@@ -330,7 +330,6 @@ namespace UnityEngine {
 		public static float Abs(float f) => Math.Abs(f);
 		public static float Max(float a, float b) => a > b ? a : b;
 		public static float Min(float a, float b) => a < b ? a : b;
-		public static float Sqrt(float f) => (float)Math.Sqrt(f);
 		public static float Clamp(float v, float min, float max) => v < min ? min : (v > max ? max : v);
 		public static float Clamp01(float v) => Clamp(v, 0f, 1f);
 	}
@@ -346,11 +345,7 @@ namespace UnityEngine {
 	}
 
 	public static class Random {
-		static System.Random random = new System.Random();
-
-		public static void InitState(int seed) {
-			random = new System.Random(seed);
-		}
+		static readonly System.Random random = new System.Random();
 
 		/// <summary>
 		/// From 0 to 1, both included.

@@ -29,8 +29,6 @@ namespace UnityEngine {
 
 		public static bool operator !=(Object a, Object b) => !(a == b);
 
-		public static implicit operator bool(Object o) => o != null;
-
 		public override bool Equals(object other) => other is Object o ? this == o : (other == null && destroyed);
 
 		public override int GetHashCode() => base.GetHashCode();
@@ -195,9 +193,6 @@ namespace UnityEngine {
 		internal readonly List<Transform> children = new List<Transform>();
 
 		public Transform parent => parentTransform;
-		public int childCount => children.Count;
-
-		public Transform GetChild(int index) => children[index];
 
 		public IEnumerator GetEnumerator() => children.GetEnumerator();
 
@@ -388,10 +383,7 @@ namespace UnityEngine {
 		}
 
 		static GameObject cloneTree(GameObject original, Dictionary<Object, Object> map) {
-			bool wasLoading = loading;
-			loading = true;
 			GameObject go = new GameObject(original.name, original.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
-			loading = wasLoading;
 			go.SetPrefabCopy(original);
 			map[original] = go;
 			map[original.transform] = go.transform;

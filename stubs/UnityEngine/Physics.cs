@@ -141,14 +141,11 @@ namespace UnityEngine {
 	/// </summary>
 	public class Rigidbody : Component {
 		public Vector3 velocity = Vector3.zero;
-		public bool useGravity = true;
 		[NonSerialized]
 		HashSet<Collider> touching = new HashSet<Collider>();
 
 		internal void Step(float dt, List<BoxCollider> boxes) {
-			if (useGravity) {
-				velocity.y -= Physics.gravity * dt;
-			}
+			velocity.y -= Physics.gravity * dt;
 			Vector3 pos = transform.position + velocity * dt;
 			SphereCollider sphere = GetComponent<SphereCollider>();
 			if (sphere == null) {
@@ -205,7 +202,7 @@ namespace UnityEngine {
 	}
 
 	public static class Physics {
-		public static float gravity = 9.81f;
+		public const float gravity = 9.81f;
 
 		static List<Collider> colliders(int layerMask) {
 			List<Collider> list = new List<Collider>();

@@ -14,8 +14,7 @@ namespace UnityEngine {
 	}
 
 	public enum TextureFormat {
-		ARGB32,
-		RGBA32
+		ARGB32
 	}
 
 	public class Mesh : Object {
