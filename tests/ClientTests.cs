@@ -12,14 +12,7 @@ namespace Tests {
 	public class ClientTests {
 		static byte[] readClientPacket(NetworkStream s) {
 			Assert.True(World.RunUntil(() => s.DataAvailable));
-			int id = s.ReadByte();
-			Packet kind = Packet.CLIENT_PACKETS[id];
-			int size = kind.DynamicSize ? s.ReadByte() : kind.Size, have = kind.DynamicSize ? 2 : 1;
-			byte[] p = new byte[size];
-			p[0] = (byte)id;
-			p[1] = (byte)size;
-			s.ReadExactly(p, have, size - have);
-			return p;
+			return World.ReadPacket(s, Packet.CLIENT_PACKETS);
 		}
 
 		[Fact]

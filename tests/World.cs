@@ -90,6 +90,25 @@ namespace Tests {
 		}
 
 		/// <summary>
+		/// One whole packet, framed by its kind's Size or, for a dynamic one, its length byte.
+		/// </summary>
+		public static byte[] ReadPacket(Stream s, Packet[] kinds) {
+			int id = s.ReadByte();
+			if (id < 0) {
+				throw new EndOfStreamException();
+			}
+			Packet kind = kinds[id];
+			int size = kind.DynamicSize ? s.ReadByte() : kind.Size, have = kind.DynamicSize ? 2 : 1;
+			byte[] p = new byte[size];
+			p[0] = (byte)id;
+			if (kind.DynamicSize) {
+				p[1] = (byte)size;
+			}
+			s.ReadExactly(p, have, size - have);
+			return p;
+		}
+
+		/// <summary>
 		/// What the screen printed since the mark.
 		/// </summary>
 		public static string Since(int mark) {
@@ -137,22 +156,7 @@ namespace Tests {
 			}) { IsBackground = true }.Start();
 		}
 
-		byte[] read() {
-			int id = stream.ReadByte();
-			if (id < 0) {
-				throw new EndOfStreamException();
-			}
-			Packet kind = Packet.SERVER_PACKETS[id];
-			int size = kind.DynamicSize ? stream.ReadByte() : kind.Size;
-			byte[] p = new byte[size];
-			p[0] = (byte)id;
-			int have = kind.DynamicSize ? 2 : 1;
-			if (kind.DynamicSize) {
-				p[1] = (byte)size;
-			}
-			stream.ReadExactly(p, have, size - have);
-			return p;
-		}
+		byte[] read() => World.ReadPacket(stream, Packet.SERVER_PACKETS);
 
 		public void Send(byte[] packet) {
 			stream.Write(packet, 0, packet.Length);

@@ -156,7 +156,6 @@ namespace UnityEngine {
 		internal MonoBehaviour owner;
 		internal float resumeTime;
 		internal int lastFrame;
-		internal bool done;
 	}
 
 	public class WaitForSeconds {
@@ -350,7 +349,6 @@ namespace UnityEngine {
 				more = false;
 			}
 			if (!more) {
-				c.done = true;
 				coroutines.Remove(c);
 				return;
 			}
@@ -359,7 +357,7 @@ namespace UnityEngine {
 
 		internal static void StepCoroutines() {
 			foreach (Coroutine c in coroutines.ToArray()) {
-				if (!c.done && c.owner.on && c.lastFrame != frame && Time.time >= c.resumeTime) {
+				if (c.owner.on && c.lastFrame != frame && Time.time >= c.resumeTime) {
 					Step(c);
 				}
 			}
