@@ -21,7 +21,7 @@ namespace Example {
 		public const float FRAME = 0.02f;
 
 		readonly TextWriter output;
-		readonly Dictionary<Text, string> shown = new Dictionary<Text, string>();
+		readonly Dictionary<Component, string> shown = new Dictionary<Component, string>();
 		readonly Stopwatch clock = Stopwatch.StartNew();
 		double nextFrame;
 		int loadedScene = -1;
@@ -74,12 +74,22 @@ namespace Example {
 				write("scene " + loadedScene + " loaded");
 			}
 			foreach (Text t in UnityEngine.Object.FindObjectsOfType<Text>()) {
-				if (!t.gameObject.activeInHierarchy) {
-					shown.Remove(t);
-				} else if (!shown.TryGetValue(t, out string last) || last != t.text) {
-					shown[t] = t.text;
-					write(t.name + ": " + t.text.TrimEnd('\n'));
-				}
+				show(t, t.text.TrimEnd('\n'));
+			}
+			foreach (Dropdown d in UnityEngine.Object.FindObjectsOfType<Dropdown>()) {
+				show(d, string.Join(", ", d.options.ConvertAll(o => d.options.IndexOf(o) + " " + o.text)));
+			}
+		}
+
+		/// <summary>
+		/// Prints what a text or dropdown shows as NAME: what it shows, when it appears or changes.
+		/// </summary>
+		void show(Component c, string text) {
+			if (!c.gameObject.activeInHierarchy) {
+				shown.Remove(c);
+			} else if (!shown.TryGetValue(c, out string last) || last != text) {
+				shown[c] = text;
+				write(c.name + ": " + text);
 			}
 		}
 
@@ -110,7 +120,10 @@ namespace Example {
 					click(arg);
 					break;
 				case "axis":
-					Input.SetAxis(arg, float.Parse(rest, CultureInfo.InvariantCulture));
+					// The axis name may hold a space ("Look X"): the value is the last word.
+					string axis = (arg + " " + rest).TrimEnd();
+					int cut = axis.LastIndexOf(' ');
+					Input.SetAxis(axis.Substring(0, cut), float.Parse(axis.Substring(cut + 1), CultureInfo.InvariantCulture));
 					break;
 				case "wait":
 					Wait(float.Parse(arg, CultureInfo.InvariantCulture));
@@ -164,6 +177,7 @@ namespace Example {
 			}) { IsBackground = true };
 			reader.Start();
 			host.Start();
+			host.Frame();
 			while (!Application.QuitRequested) {
 				bool allRead = ended;
 				if (lines.TryDequeue(out string line)) {

@@ -79,7 +79,8 @@ namespace Example {
 		}
 
 		/// <summary>
-		/// A plain arena: a floor and four walls around it, size metres from the centre.
+		/// A plain arena: a floor, four walls around it, size metres from the centre, and a ceiling
+		/// resting on the walls, so that nothing climbs out.
 		/// </summary>
 		static void buildMap(int size) {
 			box("floor", new Vector3(0f, -0.5f, 0f), new Vector3(2f * size + 2f, 1f, 2f * size + 2f));
@@ -87,6 +88,7 @@ namespace Example {
 			box("wallSouth", new Vector3(0f, 2f, -size - 0.5f), new Vector3(2f * size + 2f, 6f, 1f));
 			box("wallEast", new Vector3(size + 0.5f, 2f, 0f), new Vector3(1f, 6f, 2f * size));
 			box("wallWest", new Vector3(-size - 0.5f, 2f, 0f), new Vector3(1f, 6f, 2f * size));
+			box("ceiling", new Vector3(0f, 5.5f, 0f), new Vector3(2f * size + 2f, 1f, 2f * size + 2f));
 
 			// The player's scripts run before the game's, so a drop it eats is unloaded that frame.
 			buildPlayer();

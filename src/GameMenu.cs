@@ -78,7 +78,7 @@ namespace GooOnline {
 
 
         /// <summary>
-        /// Load toggle values, update server info text.
+        /// Load toggle values, show them, play the map's track if music is on, update server info text.
         /// </summary>
         private void Start() {
             if (PlayerPrefs.HasKey("music")) {
@@ -89,6 +89,11 @@ namespace GooOnline {
             } else {
                 sound = true;
                 music = true;
+            }
+            soundBtnText.text = "[" + (sound ? " " : "X") + "] SOUND";
+            musicBtnText.text = "[" + (music ? " " : "X") + "] MUSIC";
+            if (music && mapTrack != null) {
+                mapTrack.Play();
             }
             UpdateServerInfoText();
         }

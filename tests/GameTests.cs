@@ -183,6 +183,12 @@ namespace Tests {
 				World.EnterWorld();
 				Assert.False(GameMenu.gameMenu.sound);
 				Assert.False(GameMenu.gameMenu.music);
+				Assert.Equal("[X] SOUND", GameMenu.gameMenu.soundBtnText.text);
+				Assert.Equal("[X] MUSIC", GameMenu.gameMenu.musicBtnText.text);
+				Assert.False(GameMenu.gameMenu.mapTrack.isPlaying);
+				GameMenu.gameMenu.ToggleMusic();
+				World.EnterWorld();
+				Assert.True(GameMenu.gameMenu.mapTrack.isPlaying);
 			} finally {
 				PlayerPrefs.SetInt("sound", 1);
 				PlayerPrefs.SetInt("music", 1);

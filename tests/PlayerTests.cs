@@ -146,8 +146,8 @@ namespace Tests {
 			World.EnterWorld();
 			using (Peer peer = new Peer()) {
 				int me = Client.client.GetID();
-				// From this high the landing is fast enough for a 0.1 mass to shed.
-				place(new Vector3(0f, 8f, 0f));
+				// From just under the ceiling the landing is fast enough for a 0.1 mass to shed.
+				place(new Vector3(0f, 4.8f, 0f));
 				byte[] drop = peer.WaitFor(7, b => b[18] == me && b[17] == 1);
 				ServerGooDropPacket.Deconstruct(drop, out int pid, out bool self, out int gid, out float x, out float y, out float z, out float mass);
 				Assert.InRange(mass, 0.04f, 0.1f);

@@ -477,7 +477,7 @@ namespace ServerStandIn {
 			string line;
 			while((line = Console.ReadLine()) != null) {
 				string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-				if(words.Length == 2 && words[0] == "map" && int.TryParse(words[1], out int n)) {
+				if(words.Length == 2 && words[0] == "map" && int.TryParse(words[1], out int n) && n >= 0 && n < Game.MAPS.Length) {
 					server.NextMap(n);
 				}
 			}
