@@ -144,13 +144,14 @@ namespace GooOnline
 				GooDrop gd;
 				float gmass = 0f;
 				bool pd = false;
+				byte[] consume = null;
 				// Drops marked as the player's own are skipped, so shedding mass cannot be eaten
 				// right back.
 				if ((gd = cols[0].GetComponent<GooDrop>()) != null) {
 					if (gd.isPlayers) {
 						pd = true;
 					} else {
-						Client.client.Send(ClientConsumeGooPacket.Construct(gd.id, -1, -1));
+						consume = ClientConsumeGooPacket.Construct(gd.id, -1, -1);
 						gmass = gd.mass;
 						Game.game.UnloadOnlineGooDrop(gd.id);
 					}
@@ -162,7 +163,7 @@ namespace GooOnline
 						if (op.mass >= mass)
 							return;
 						
-						Client.client.Send(ClientConsumeGooPacket.Construct(-1, op.id, -1));
+						consume = ClientConsumeGooPacket.Construct(-1, op.id, -1);
 						gmass = op.mass;
 						op.Kill();
 					} else {
@@ -171,7 +172,7 @@ namespace GooOnline
 						if (oai.mass >= mass)
 							return;
 						
-						Client.client.Send(ClientConsumeGooPacket.Construct(-1, -1, oai.id));
+						consume = ClientConsumeGooPacket.Construct(-1, -1, oai.id);
 						gmass = oai.mass;
 						oai.Kill();
 					}
@@ -179,6 +180,9 @@ namespace GooOnline
 				
 				if (!pd) {
 					mass += gmass;
+					// Sent once the mass is added: the server's mass sync can come back on the
+					// receive thread at once, and must not be added to.
+					Client.client.Send(consume);
 					UpdateMass();
 					AddScore((int)(gmass * 100f));
 					

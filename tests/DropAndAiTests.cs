@@ -74,6 +74,8 @@ namespace Tests {
 			World.EnterWorld();
 			using (Peer peer = new Peer()) {
 				OnlineAI ai = ownedAI();
+				// On the floor, as a player spawned high on a wall would put the point in the ceiling.
+				Player.player.mtransform.position = new Vector3(0f, 0.05f, 0f);
 				Vector3 p = Player.player.mtransform.position + Vector3.up;
 				Game.game.LoadOnlineGooDrop(201, p.x, p.y, p.z, 0.05f, false);
 				World.Host.Frame();

@@ -128,6 +128,8 @@ namespace Tests {
 				peer.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_NEWAI));
 				int aid = peer.WaitFor(10, p => p[3] == peer.Id)[1];
 				Assert.True(World.RunUntil(() => Game.game.GetOnlineAI(aid) != null && Game.game.GetOnlinePlayer(peer.Id) != null));
+				// The AI's first Update applies its spawn mass.
+				World.Host.Frame();
 				OnlinePlayer eater = Game.game.GetOnlinePlayer(peer.Id);
 				OnlineAI ai = Game.game.GetOnlineAI(aid);
 				ai.mass = 0.05f;

@@ -60,6 +60,8 @@ namespace Tests {
 		public static void AtMainMenu() {
 			if (ClientState != Client.STATE_MENUIDLE) {
 				Client.client.Disconnect(false);
+				// A new server: the drops and AIs that a test leaves are not in the next one's world.
+				RestartServer(Client.VERSION);
 			} else if (SceneManager.LoadedScene != 0) {
 				SceneManager.LoadScene(0);
 			}
