@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using GooOnline;
@@ -77,7 +78,7 @@ namespace Example {
 				show(t, t.text.TrimEnd('\n'));
 			}
 			foreach (Dropdown d in UnityEngine.Object.FindObjectsOfType<Dropdown>()) {
-				show(d, string.Join(", ", d.options.ConvertAll(o => d.options.IndexOf(o) + " " + o.text)));
+				show(d, string.Join(", ", d.options.Select((o, i) => i + " " + o.text)));
 			}
 		}
 
