@@ -117,7 +117,7 @@ namespace Example {
 			ai.body = ai.GetComponent<Rigidbody>();
 			ai.shadowMeshObj = mesh("shadowMeshObj", ai.transform);
 			ai.attractionLayerMask = 1 << TERRAIN_LAYER;
-			// The second hit of its own overlap is what it eats: the first is itself.
+			// Its own overlap hits itself too, which it passes over.
 			ai.gooLayerMask = (1 << GOO_LAYER) | (1 << PLAYER_LAYER);
 			ai.fxJump = sound("fxJump", ai.transform);
 			ai.fxConsume = sound("fxConsume", ai.transform);

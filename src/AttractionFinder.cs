@@ -38,13 +38,13 @@ namespace GooOnline {
 				if(!validation) {
 					dir = Random.rotationUniform*Vector3.forward;
 				} else {
-					// Validation pass: aim straight at the stored point. If it has moved out of
-					// searchRadius, the stored result is dropped and this pass falls back to a
-					// random probe.
+					// Validation pass: aim straight at the stored point. If it has moved out of the
+					// probe's reach (searchRadius plus 2.5*sourceRadius from the position), the
+					// stored result is dropped and this pass falls back to a random probe.
 					dir = closest-orig;
 					currentDistance = dir.magnitude;
 
-					if(currentDistance > searchRadius) {
+					if(currentDistance > searchRadius + sourceRadius*2.5f) {
 						dir = Random.rotationUniform*Vector3.forward;
 						// Start again
 						hasClosest = false;
@@ -64,9 +64,8 @@ namespace GooOnline {
 				// with radius 0.5 gives 0.5.
 				if(Physics.Raycast(orig, dir, out rhit, searchRadius + sourceRadius*2f, (int)searchLayerMask)) {
 					if(hasClosest) {
-						// This compares raw ray length with currentDistance, which is measured
-						// from the unshifted position.
-						if(rhit.distance < currentDistance) {
+						// Both lengths run from the ray's origin: the hit's and the stored point's.
+						if(rhit.distance < (closest-orig).magnitude) {
 							distance = rhit.distance-sourceRadius*2f;
 							closest = rhit.point;
 							normal = rhit.normal;

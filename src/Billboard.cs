@@ -41,7 +41,7 @@ namespace GooOnline {
 			// Skips the rotation when the object sits exactly on the camera, where LookRotation
 			// has no direction.
 			if(dir.sqrMagnitude > 0f) {
-				mtransform.localRotation = Quaternion.LookRotation(dir);
+				mtransform.rotation = Quaternion.LookRotation(dir);
 			}
 		}
 	}

@@ -71,6 +71,9 @@ namespace GooOnline {
 
 			GameMenu.REGION_NAME = r.name;
 
+			// The last session's socket is released here rather than in Disconnect, where the
+			// scripts of the closing map may still send on it until the main menu loads.
+			socket?.Close();
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 			// Connect and wait for the result
@@ -81,8 +84,10 @@ namespace GooOnline {
 			connectEvent.WaitOne(20*1000);
 
 			// onConnect sets STATE_MENUCONNECTING only when EndConnect succeeds. A timeout or
-			// failure leaves the state at STATE_MENUIDLE.
+			// failure leaves the state at STATE_MENUIDLE, and closing the socket cancels a connect
+			// still pending, so that it cannot succeed later.
 			if(state != STATE_MENUCONNECTING) { // Connecting changes state, only need to return on fail
+				socket.Close();
 				return false;
 			}
 
@@ -133,7 +138,10 @@ namespace GooOnline {
 		/// length including those two bytes. Reads continue until cpacketSize bytes have arrived.
 		/// </summary>
 		void onReceive(IAsyncResult ir) {
-			socket = (Socket)ir.AsyncState;
+			// A late callback of a socket that a new connection has replaced leaves it alone.
+			if(ir.AsyncState != socket) {
+				return;
+			}
 
 			int bytesReceived;
 
@@ -206,9 +214,6 @@ namespace GooOnline {
 			cpacketSize = -1;
 			nPacketReceived = 0;
 
-			// Read a new packet
-			socket.BeginReceive(recvBytes, 0, 2, SocketFlags.None, onReceive, socket);
-			
 			// Do what we need to do with that packet
 			switch(fid) {
 				case 0:
@@ -257,6 +262,9 @@ namespace GooOnline {
 					nextMapPacket(fpacket);
 					break;
 			}
+
+			// Read a new packet only now, so that packets are handled one at a time and in order
+			socket.BeginReceive(recvBytes, 0, 2, SocketFlags.None, onReceive, socket);
 		}
 
 		void statePacket(byte[] pdata) {
@@ -586,7 +594,9 @@ namespace GooOnline {
 		}
 
 		void onSend(IAsyncResult ir) {
-			socket = (Socket)ir.AsyncState;
+			if(ir.AsyncState != socket) {
+				return;
+			}
 			try {
 				socket.EndSend(ir);
 			} catch(Exception) {
@@ -595,7 +605,9 @@ namespace GooOnline {
 		}
 
 		void onConnect(IAsyncResult ir) {
-			socket = (Socket)ir.AsyncState;
+			if(ir.AsyncState != socket) {
+				return;
+			}
 			try {
 				socket.EndConnect(ir);
 				state = STATE_MENUCONNECTING;

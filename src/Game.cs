@@ -204,9 +204,12 @@ namespace GooOnline {
                 // Re-queue saved players for drawing
                 int len = nextMapPlayers.Count;
                 // The saved list is walked from the end, and ObjectQueue.Process also runs in
-                // reverse, so the players are loaded in their original saved order.
-                while (len-- > 0) {
-                    clientLoadQueue.Queue(nextMapPlayers[len]);
+                // reverse, so the players are loaded in their original saved order. The network
+                // side may queue a player at the same time, so this holds the queue's lock.
+                lock (clientLoadQueueLock) {
+                    while (len-- > 0) {
+                        clientLoadQueue.Queue(nextMapPlayers[len]);
+                    }
                 }
 
                 // Cleared so that a later map change, or a later entry from the main menu, starts

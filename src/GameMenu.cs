@@ -103,9 +103,12 @@ namespace GooOnline {
         /// If chat log needs to be updated in the game thread.
         /// </summary>
         private void Update() {
-            if (chatLogNeedsUpdating) {
-                updateChatLog();
-                chatLogNeedsUpdating = false;
+            // AddChatMessage may run on the network thread, so the log is read under its lock.
+            lock (chatLog) {
+                if (chatLogNeedsUpdating) {
+                    updateChatLog();
+                    chatLogNeedsUpdating = false;
+                }
             }
 
             if (switchMap != -1) {
@@ -295,17 +298,19 @@ namespace GooOnline {
         /// Adds a chat message to the chat log.
         /// </summary>
         public void AddChatMessage(string txt) {
-            chatLog.Add(txt);
+            lock (chatLog) {
+                chatLog.Add(txt);
 
-            // Trims five at a time, so the log size cycles between 45 and 49 entries. For example,
-            // the 50th add leaves 45.
-            if (chatLog.Count >= CHAT_LOG_LIMIT) {
-                chatLog.RemoveRange(0, 5);
+                // Trims five at a time, so the log size cycles between 45 and 49 entries. For example,
+                // the 50th add leaves 45.
+                if (chatLog.Count >= CHAT_LOG_LIMIT) {
+                    chatLog.RemoveRange(0, 5);
+                }
+
+                // Only flagged here; the UI is rebuilt in Update, since this may be called away from
+                // the main thread.
+                chatLogNeedsUpdating = true;
             }
-
-            // Only flagged here; the UI is rebuilt in Update, since this may be called away from
-            // the main thread.
-            chatLogNeedsUpdating = true;
         }
 
 

@@ -118,14 +118,15 @@ public class OnlineAI : SlimeRenderable
             // The radius is mass * 0.5, the same value UpdateMass gives the finder's sourceRadius.
             // Touching therefore means overlapping the blob's current size.
             var colliders = Physics.OverlapSphere(mtransform.position, mass * .5f, (int)gooLayerMask);
-            // At least two hits are needed, and only the second result is examined.
-            if (colliders.Length > 1)
+            // The blob's own collider is among the hits; of the others, the first that can be eaten
+            // is eaten.
+            foreach (var hit in colliders)
             {
-                colliders[0] = colliders[1];
+                if (hit.gameObject == gameObject) continue;
                 GooDrop dgoo;
                 float smass = 0;
                 bool isHit = false;
-                if ((dgoo = colliders[0].GetComponent<GooDrop>()) != null)
+                if ((dgoo = hit.GetComponent<GooDrop>()) != null)
                 {
                     Client.client.Send(ClientAIConsumePacket.Construct(id, dgoo.id, -1, -1));
                     smass = dgoo.mass;
@@ -133,21 +134,21 @@ public class OnlineAI : SlimeRenderable
                 }
                 else
                 {
-                    var player = colliders[0].GetComponent<OnlinePlayer>();
+                    var player = hit.GetComponent<OnlinePlayer>();
                     if (player != null)
                     {
-                        // A tie in mass means nothing is eaten. The return also ends this Update.
-                        if (player.mass >= mass) return;
+                        // A tie in mass means nothing is eaten, and the next hit is looked at.
+                        if (player.mass >= mass) continue;
                         Client.client.Send(ClientAIConsumePacket.Construct(id, -1, player.id, -1));
                         smass = player.mass;
                         player.Kill();
                     }
                     else
                     {
-                        var oai = colliders[0].GetComponent<OnlineAI>();
+                        var oai = hit.GetComponent<OnlineAI>();
                         if (oai != null)
                         {
-                            if (oai.mass >= mass) return;
+                            if (oai.mass >= mass) continue;
                             Client.client.Send(ClientAIConsumePacket.Construct(id, -1, -1, oai.id));
                             smass = oai.mass;
                             oai.Kill();
@@ -159,7 +160,7 @@ public class OnlineAI : SlimeRenderable
                             // least 0.1, the threshold for being alive.
                             if (Player.player.mass >= .1f)
                             {
-                                if (Player.player.mass >= mass) return;
+                                if (Player.player.mass >= mass) continue;
                                 Client.client.Send(ClientAIConsumePacket.Construct(id, -1, Client.client.GetID(), -1));
                                 smass = Player.player.mass;
                                 Player.player.LossMass(smass);
@@ -176,6 +177,7 @@ public class OnlineAI : SlimeRenderable
                     {
                         fxConsume.Play();
                     }
+                    break;
                 }
             }
         }
@@ -198,8 +200,9 @@ public class OnlineAI : SlimeRenderable
         if (attractionFinder.hasClosest)
         {
             // Climb speed scales with how vertical the surface is. On a floor (normal.y = 1) there
-            // is no climb; on a wall (normal.y = 0) the climb runs at the full wallclimbSpeed.
-            velocity.y = ((1f - Mathf.Clamp01(attractionFinder.normal.y)) * wallclimbSpeed) * Input.GetAxis("Vertical");
+            // is no climb; on a wall (normal.y = 0) the climb runs at the full wallclimbSpeed. The
+            // blob's own move direction steers it: heading into the surface climbs, away slides down.
+            velocity.y = ((1f - Mathf.Clamp01(attractionFinder.normal.y)) * wallclimbSpeed) * -(moveDir.x * attractionFinder.normal.x + moveDir.y * attractionFinder.normal.z);
             if (jumping)
             {
                 velocity += (jumpStrength * attractionFinder.normal);

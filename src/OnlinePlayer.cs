@@ -96,9 +96,9 @@ namespace GooOnline
             velocity.z = moveDir.y * movementSpeed;
             if (attractionFinder.hasClosest)
             {
-                // The climb speed follows surface steepness, the same as in OnlineAI. It reads
-                // this machine's Vertical axis, not the received moveDir.
-                velocity.y = ((1f - Mathf.Clamp01(attractionFinder.normal.y)) * wallclimbSpeed) * Input.GetAxis("Vertical");
+                // The climb speed follows surface steepness and the received moveDir, the same as
+                // in OnlineAI.
+                velocity.y = ((1f - Mathf.Clamp01(attractionFinder.normal.y)) * wallclimbSpeed) * -(moveDir.x * attractionFinder.normal.x + moveDir.y * attractionFinder.normal.z);
                 if (jumping)
                 {
                     velocity += (jumpStrength * attractionFinder.normal);

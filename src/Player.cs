@@ -136,18 +136,18 @@ namespace GooOnline
 				controlsChanged = false;
 			}
 			
-			// Only the first overlapping collider is handled each frame. It is either a drop, an
-			// online player or an AI; anything else on the goo layer would have no OnlineAI and
-			// fail.
+			// The first overlapping collider that can be eaten is eaten each frame. Each is either a
+			// drop, an online player or an AI; anything else on the goo layer would have no OnlineAI
+			// and fail.
 			Collider[] cols = Physics.OverlapSphere(mtransform.position, mass * 0.5f, (int)gooLayerMask);
-			if (cols.Length > 0) {
+			foreach (Collider col in cols) {
 				GooDrop gd;
 				float gmass = 0f;
 				bool pd = false;
 				byte[] consume = null;
 				// Drops marked as the player's own are skipped, so shedding mass cannot be eaten
 				// right back.
-				if ((gd = cols[0].GetComponent<GooDrop>()) != null) {
+				if ((gd = col.GetComponent<GooDrop>()) != null) {
 					if (gd.isPlayers) {
 						pd = true;
 					} else {
@@ -157,20 +157,20 @@ namespace GooOnline
 					}
 				} else {
 					OnlinePlayer op;
-					if ((op = cols[0].GetComponent<OnlinePlayer>()) != null) {
-						// Only blobs that are strictly lighter can be eaten, and this returns
-						// before the camera look and zoom below are processed.
+					if ((op = col.GetComponent<OnlinePlayer>()) != null) {
+						// Only blobs that are strictly lighter can be eaten; others are passed
+						// over.
 						if (op.mass >= mass)
-							return;
+							continue;
 						
 						consume = ClientConsumeGooPacket.Construct(-1, op.id, -1);
 						gmass = op.mass;
 						op.Kill();
 					} else {
-						OnlineAI oai = cols[0].GetComponent<OnlineAI>();
+						OnlineAI oai = col.GetComponent<OnlineAI>();
 						
 						if (oai.mass >= mass)
-							return;
+							continue;
 						
 						consume = ClientConsumeGooPacket.Construct(-1, -1, oai.id);
 						gmass = oai.mass;
@@ -189,6 +189,7 @@ namespace GooOnline
 					if (GameMenu.gameMenu.sound) {
 						fxConsume.Play();
 					}
+					break;
 				}
 			}
 			

@@ -58,6 +58,9 @@ namespace Tests {
 				Assert.False(theirs.isAuthor);
 				peer.Send(ClientAIStatePacket.Construct(aid, 1f, 0.05f, 1f, 0f, 0f, 0f, 0f, 0f, 0f, 1f));
 				Assert.True(World.RunUntil(() => Vector3.Distance(theirs.mtransform.position, new Vector3(1f, 0.05f, 1f)) < 0.01f));
+				// Headed into the north wall, it climbs it while this machine's axes are idle.
+				peer.Send(ClientAIStatePacket.Construct(aid, 1f, 1f, 7.9f, 0f, 0f, 1f, 0f, 0f, 0f, 0f));
+				Assert.True(World.RunUntil(() => theirs.mtransform.position.y > 1.4f, 2f), "no climb: " + theirs.mtransform.position);
 				peer.Send(ClientGooDropPacket.Construct(false, -2f, 0.5f, -2f, 0.05f));
 				int gid = peer.WaitFor(7, b => b[18] == peer.Id)[19];
 				Assert.True(World.RunUntil(() => Game.game.GetGooDrop(gid) != null));
@@ -85,6 +88,10 @@ namespace Tests {
 				ai.mtransform.position = Player.player.mtransform.position;
 				peer.WaitFor(12, b => b[1] == 0 && b[2] == Client.client.GetID() && b[3] == ai.id);
 				Assert.True(World.RunUntil(() => GameMenu.gameMenu.deathScreen.activeSelf));
+				// A drop bigger than the AI overlaps it deeper than its own collider, and is eaten.
+				Vector3 at = ai.mtransform.position;
+				Game.game.LoadOnlineGooDrop(202, at.x, at.y, at.z, 1f, false);
+				peer.WaitFor(12, b => b[1] == 1 && b[2] == 202 && b[3] == ai.id);
 			}
 		}
 
@@ -152,6 +159,14 @@ namespace Tests {
 			search.MoveNext();
 			search.MoveNext();
 			Assert.False(finder.hasClosest);
+			// A floor under a 0.2 blob's centre is beyond searchRadius but in the probe's reach.
+			probe.transform.localPosition = new Vector3(0f, 0.1f, 0f);
+			finder.searchRadius = 0.05f;
+			finder.sourceRadius = 0.1f;
+			finder.UpdateClosest(Vector3.zero, Vector3.up, 0f);
+			search.MoveNext();
+			search.MoveNext();
+			Assert.True(finder.hasClosest);
 		}
 	}
 }

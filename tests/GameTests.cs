@@ -60,6 +60,10 @@ namespace Tests {
 				Assert.True(World.RunUntil(() => Vector3.Distance(op.mtransform.position, new Vector3(2f, 0.05f, 2f)) < 0.01f));
 				peer.Send(ClientControlStatePacket.Construct(1f, 0f, true));
 				Assert.True(World.RunUntil(() => op.moveDir.x == 1f && op.jumping));
+				// Headed into the north wall, it climbs it while this machine's axes are idle.
+				peer.Send(ClientBodyStatePacket.Construct(2f, 1f, 7.9f, 0f, 0f, 0f));
+				peer.Send(ClientControlStatePacket.Construct(0f, 1f, false));
+				Assert.True(World.RunUntil(() => op.mtransform.position.y > 1.4f, 2f), "no climb: " + op.mtransform.position);
 				op.Kill();
 				Assert.True(World.RunUntil(() => !op.gameObject.activeSelf));
 				peer.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_RESPAWN));

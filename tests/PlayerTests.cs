@@ -118,6 +118,15 @@ namespace Tests {
 				peer.Send(ClientBodyStatePacket.Construct(0f, 0.05f, 0f, 0f, 0f, 0f));
 				peer.WaitFor(8, b => b[1] == 0 && b[2] == peer.Id);
 				Assert.Equal(10, Player.player.score);
+				// A heavier blob overlapping first stops neither the drop beside it nor the camera.
+				Game.game.LoadOnlinePlayer(60, "Big", Color.white, 1f);
+				World.Host.Frame();
+				Vector3 at = Player.player.mtransform.position;
+				Game.game.GetOnlinePlayer(60).mtransform.position = at;
+				peer.Send(ClientGooDropPacket.Construct(false, at.x, at.y, at.z, 0.05f));
+				peer.WaitFor(8, b => b[1] == 1 && b[3] == Client.client.GetID());
+				hold("Look X", 10f, 0.1f);
+				Assert.True(Player.player.cameraPivot.localRotation.eulerAngles.y > 40f);
 			}
 		}
 

@@ -29,6 +29,9 @@ namespace Tests {
 		public void BillboardFacesAwayFromTheCamera() {
 			World.Offline();
 			Game.game.LoadOnlinePlayer(3, "Ann", Color.white, 0.1f);
+			World.Host.Frame();
+			// Under a turned parent it still faces away from the camera.
+			Game.game.GetOnlinePlayer(3).transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
 			World.Host.Wait(0.1f);
 			Transform plate = null;
 			foreach (Transform child in Game.game.GetOnlinePlayer(3).transform) {
