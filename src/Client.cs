@@ -477,12 +477,12 @@ namespace GooOnline {
 		}
 
 		void aiStatePacket(byte[] pdata) {
-			int eid, st, boost;
-			ServerAIStatePacket.Deconstruct(pdata, out eid, out st, out boost);
+			int eid, st, owner;
+			ServerAIStatePacket.Deconstruct(pdata, out eid, out st, out owner);
 
 			if(st == 0) {
-				// boost == id marks an AI tied to the local player.
-				Game.game.LoadOnlineAI(eid, boost == id);
+				// owner == id marks an AI tied to the local player.
+				Game.game.LoadOnlineAI(eid, owner == id);
 				if(state == STATE_MENULOADING) {
 					// Acknowledges each AI during the initial load.
 					client.Send(ClientStatePacket.Construct(2));
@@ -620,9 +620,9 @@ namespace GooOnline {
 
 		public void Disconnect(bool abrupt) {
 			// The previous state is kept so the message reflects where the connection failed.
-			int _s = state;
+			int previousState = state;
 			// A late error from a connection already closed changes nothing, so its message stays.
-			if(abrupt && _s == STATE_MENUIDLE) {
+			if(abrupt && previousState == STATE_MENUIDLE) {
 				return;
 			}
 			state = STATE_MENUIDLE;
@@ -632,10 +632,10 @@ namespace GooOnline {
 			} catch(Exception) {}
 
 			string closeMessage = null;
-			if(abrupt && _s != STATE_MENUIDLE) {
+			if(abrupt && previousState != STATE_MENUIDLE) {
 				// An abrupt drop while still loading, right after the handshake, is reported as a
 				// version mismatch.
-				if(_s == STATE_MENULOADING) { // STATE_MENULOADING is when the server initiates, "smallest" st can be
+				if(previousState == STATE_MENULOADING) { // STATE_MENULOADING is when the server initiates, "smallest" st can be
 					closeMessage = "Incorrect client version, please download the latest version of Goo Online.";
 				} else {
 					closeMessage = "Disconnected due to error communicating with server.";

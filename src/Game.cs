@@ -462,9 +462,9 @@ namespace GooOnline {
         /// <summary>
         /// Requests that the goo drop be loaded.
         /// </summary>
-        public void LoadOnlineGooDrop(int gid, float x, float y, float z, float mass, bool plays) {
+        public void LoadOnlineGooDrop(int gid, float x, float y, float z, float mass, bool players) {
             lock (dropLoadQueueLock) {
-                dropLoadQueue.Queue(new OnlineGooDropEntry(gid, x, y, z, mass, plays));
+                dropLoadQueue.Queue(new OnlineGooDropEntry(gid, x, y, z, mass, players));
             }
         }
 

@@ -206,19 +206,19 @@ namespace GooOnline
 			Size = 6;
 		}
 		
-		public static byte[] Construct(int aid, float mss)
+		public static byte[] Construct(int aid, float mass)
 		{
 			byte[] buffer = new byte[6];
 			buffer[0] = 13;
 			buffer[1] = (byte)aid;
-			System.Array.Copy(Packet.FloatToBytes(mss), 0, buffer, 2, 4);
+			System.Array.Copy(Packet.FloatToBytes(mass), 0, buffer, 2, 4);
 			return buffer;
 		}
 		
-		public static void Deconstruct(byte[] pdata, out int aid, out float mss)
+		public static void Deconstruct(byte[] pdata, out int aid, out float mass)
 		{
 			aid = (int)pdata[1];
-			mss = Packet.FloatFromBytes(pdata, 2);
+			mass = Packet.FloatFromBytes(pdata, 2);
 		}
 	}
 	
