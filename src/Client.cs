@@ -111,7 +111,7 @@ namespace GooOnline {
 			GameMenu.gameMenu.HideLoadingScreen();
 			// Reports to the server that map and game are loaded. Must run after the colour is
 			// applied.
-			Send(ClientStatePacket.Construct(0));
+			Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_READYDATATRANSFER));
 		}
 
 		public void MapLoaded() {
@@ -272,12 +272,12 @@ namespace GooOnline {
 			ServerStatePacket.Deconstruct(pdata, out state);
 
 			switch(state) {
-				case 0: // Server initiates connection
+				case Packet.SERVER_STATE_HANDSHAKE: // Server initiates connection
 					this.state = STATE_MENULOADING;
 					// Colour goes out as integers 0 to 255. For example, r = 0.5 sends 127.
 					Send(ClientHandshakePacket.Construct(username, (int)(color.r*255f), (int)(color.g*255f), (int)(color.b*255f), VERSION));
 					break;
-				case 1: // Call to start playing in the world, aka no portal
+				case Packet.SERVER_STATE_DONEDATATRANSFER: // Call to start playing in the world, aka no portal
 					this.state = STATE_INWORLD;
 					Player.player.Spawn();
 					break;
@@ -302,7 +302,7 @@ namespace GooOnline {
 
 			// Acknowledges each loaded user only during the initial load.
 			if(state == STATE_MENULOADING) { // Don't want to send this packet if we're jus starting up the game
-				Send(ClientStatePacket.Construct(0));	
+				Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_READYDATATRANSFER));	
 			}
 
 			GameMenu.gameMenu.AddChatMessage("<b>"+username+"</b> has entered.\n");
@@ -344,7 +344,7 @@ namespace GooOnline {
 			int id, state;
 			ServerPlayerStatePacket.Deconstruct(pdata, out id, out state);
 
-			if(state == 0) { // Player left
+			if(state == Packet.PLAYER_STATE_DISCONNECTED) { // Player left
 				// Game.game is null between maps, so the departing player is removed from the
 				// staged list instead.
 				if(Game.game == null) { // If we're currently switching maps remove the player from staging
@@ -352,7 +352,7 @@ namespace GooOnline {
 					return;
 				}
 				Game.game.UnloadOnlinePlayer(id);
-			} else if(state == 1) { // Player respawned
+			} else if(state == Packet.PLAYER_STATE_RESPAWN) { // Player respawned
 				Game.game.RespawnOnlinePlayer(id);
 			}
 		}
@@ -382,7 +382,7 @@ namespace GooOnline {
 
 			if(state == STATE_MENULOADING) {
 				// During the initial load a drop is only acknowledged; no mass is subtracted.
-				client.Send(ClientStatePacket.Construct(1));
+				client.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_READYDATATRANSFER2));
 				return;
 			}
 
@@ -480,14 +480,14 @@ namespace GooOnline {
 			int eid, st, owner;
 			ServerAIStatePacket.Deconstruct(pdata, out eid, out st, out owner);
 
-			if(st == 0) {
+			if(st == Packet.AI_STATE_NEW) {
 				// owner == id marks an AI tied to the local player.
 				Game.game.LoadOnlineAI(eid, owner == id);
 				if(state == STATE_MENULOADING) {
 					// Acknowledges each AI during the initial load.
-					client.Send(ClientStatePacket.Construct(2));
+					client.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_READYDATATRANSFER3));
 				}
-			} else if(st == 1) {
+			} else if(st == Packet.AI_STATE_DELETE) {
 				Game.game.UnloadOnlineAI(eid);
 			}
 		}

@@ -351,13 +351,13 @@ namespace GooOnline
 			while (true)
 			{
 				// Every 0.5 s this sends body state while alive; while dead it sends a state
-				// packet with 5 instead.
+				// packet with CLIENT_STATE_NOTIMEOUT instead.
 				if (mass >= 0.1f) {
 					Vector3 pos = mtransform.position;
 					Vector3 vel = body.velocity;
 					Client.client.Send(ClientBodyStatePacket.Construct(pos.x, pos.y, pos.z, vel.x, vel.y, vel.z));
 				} else {
-					Client.client.Send(ClientStatePacket.Construct(5));
+					Client.client.Send(ClientStatePacket.Construct(Packet.CLIENT_STATE_NOTIMEOUT));
 				}
 				
 				yield return new WaitForSeconds(0.5f);
