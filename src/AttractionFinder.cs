@@ -62,7 +62,7 @@ namespace GooOnline {
 				// The ray starts half a sourceRadius out, so it reaches searchRadius plus
 				// 2*sourceRadius. Distance stores the hit length minus 2*sourceRadius; a 1.5 hit
 				// with radius 0.5 gives 0.5.
-				if(Physics.Raycast(orig, dir, out rhit, searchRadius + sourceRadius*2f, (int)searchLayerMask)) {
+				if(Physics.Raycast(orig, dir, out rhit, searchRadius + sourceRadius*2f, searchLayerMask)) {
 					if(hasClosest) {
 						// Both lengths run from the ray's origin: the hit's and the stored point's.
 						if(rhit.distance < (closest-orig).magnitude) {

@@ -356,7 +356,7 @@ namespace GooOnline {
 
                     // The drop must sit farther out than the player's own size plus 1.5 m. For
                     // example, with mass 2 a hit at 3 m fails because 3 is not more than 3.5.
-                    if (Physics.Raycast(pos, rdir, out RaycastHit rhit, 10f, (int)Player.player.attractionLayerMask) && rhit.distance > 1.5f + Player.player.mass) {
+                    if (Physics.Raycast(pos, rdir, out RaycastHit rhit, 10f, Player.player.attractionLayerMask) && rhit.distance > 1.5f + Player.player.mass) {
                         float rmass = Random.Range(0.05f, 0.2f);
                         // The drop is pulled back from the surface in proportion to its mass. For
                         // example, with rmass 0.2 and a hit at 4 m, the drop is placed at 3.98 m.
@@ -388,7 +388,7 @@ namespace GooOnline {
             // downward. It has no attempt limit, so the spawn points must have attraction-layer
             // geometry within 10 m.
             while (!fhit) {
-                if (Physics.Raycast(spawnPoint(), rdir = Random.rotationUniform * Vector3.up, out rhit, 10f, (int)Player.player.attractionLayerMask)) {
+                if (Physics.Raycast(spawnPoint(), rdir = Random.rotationUniform * Vector3.up, out rhit, 10f, Player.player.attractionLayerMask)) {
                     if (rhit.normal.y >= 0f) {
                         fhit = true;
                     }
@@ -716,7 +716,7 @@ namespace GooOnline {
             }
             // Players appear at a random spawn point first; their real position presumably comes
             // from later network updates.
-            OnlinePlayer op = ((GameObject)Instantiate(onlinePlayerPrefab, spawnPoint(), Quaternion.identity)).GetComponent<OnlinePlayer>();
+            OnlinePlayer op = Instantiate(onlinePlayerPrefab, spawnPoint(), Quaternion.identity).GetComponent<OnlinePlayer>();
             op.color = ope.color;
             op.username = ope.name;
             op.id = ope.id;
@@ -764,7 +764,7 @@ namespace GooOnline {
             if (oge.id < 0 || oge.id >= MAX_NUMBER_OF_DROPS) {
                 return;
             }
-            GooDrop gd = ((GameObject)Instantiate(gooDropPrefab, new Vector3(oge.x, oge.y, oge.z), Random.rotationUniform)).GetComponent<GooDrop>();
+            GooDrop gd = Instantiate(gooDropPrefab, new Vector3(oge.x, oge.y, oge.z), Random.rotationUniform).GetComponent<GooDrop>();
             gd.isPlayers = oge.players;
             gd.mass = oge.mass;
             gd.id = oge.id;

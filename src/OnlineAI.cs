@@ -117,7 +117,7 @@ public class OnlineAI : SlimeRenderable
         {
             // The radius is mass * 0.5, the same value UpdateMass gives the finder's sourceRadius.
             // Touching therefore means overlapping the blob's current size.
-            var colliders = Physics.OverlapSphere(mtransform.position, mass * .5f, (int)gooLayerMask);
+            var colliders = Physics.OverlapSphere(mtransform.position, mass * .5f, gooLayerMask);
             // The blob's own collider is among the hits; of the others, the first that can be eaten
             // is eaten.
             foreach (var hit in colliders)

@@ -149,14 +149,14 @@ namespace GooOnline
             packet[3] = (byte)cg;
             packet[4] = (byte)cb;
             Array.Copy(Packet.IntToBytes(vs), 0, packet, 5, 4);
-            Array.Copy(uname, 0, packet, 9, (int)uname.Length);
+            Array.Copy(uname, 0, packet, 9, uname.Length);
             return packet;
         }
         public static void Deconstruct(byte[] b, out string nm, out int cr, out int cg, out int cb, out int vs)
         {
-            cr = (int)b[2];
-            cg = (int)b[3];
-            cb = (int)b[4];
+            cr = b[2];
+            cg = b[3];
+            cb = b[4];
             vs = Packet.IntFromBytes(b, 5);
             // The name length is the total minus the 9-byte header.
             int c = b[1] - 3 - 6;
@@ -195,7 +195,7 @@ namespace GooOnline
         }
         public static void Deconstruct(byte[] b, out int s)
         {
-            s = (int)b[1];
+            s = b[1];
         }
     }
 
@@ -253,7 +253,7 @@ namespace GooOnline
         }
         public static void Deconstruct(byte[] b, out float mx, out float my, out bool jump)
         {
-            jump = (int)b[1] == 1;
+            jump = b[1] == 1;
             mx = Packet.FloatFromBytes(b, 2);
             my = Packet.FloatFromBytes(b, 6);
         }
@@ -275,7 +275,7 @@ namespace GooOnline
             var packet = new byte[2 + message.Length];
             packet[0] = 0x04;
             packet[1] = (byte)packet.Length;
-            Array.Copy(message, 0, packet, 2, (int)message.Length);
+            Array.Copy(message, 0, packet, 2, message.Length);
             return packet;
         }
 
@@ -327,7 +327,7 @@ namespace GooOnline
             py = Packet.FloatFromBytes(b, 5);
             pz = Packet.FloatFromBytes(b, 9);
             mass = Packet.FloatFromBytes(b, 13);
-            self = (int)b[17] == 1;
+            self = b[17] == 1;
         }
     }
 
@@ -348,17 +348,17 @@ namespace GooOnline
             // when both are -1. Ids are stored as one byte, so they must be in 0–255.
             if (pid != -1)
             {
-                packet[1] = (byte)0x00;
+                packet[1] = 0x00;
                 packet[2] = (byte)pid;
             }
             else if (gid != -1)
             {
-                packet[1] = (byte)0x01;
+                packet[1] = 0x01;
                 packet[2] = (byte)gid;
             }
             else
             {
-                packet[1] = (byte)0x02;
+                packet[1] = 0x02;
                 packet[2] = (byte)aid;
             }
             return packet;
@@ -372,15 +372,15 @@ namespace GooOnline
             // Any type byte other than 0 or 1 decodes as an AI target.
             if (b[1] == 0x00)
             {
-                pid = (int)b[2];
+                pid = b[2];
             }
             else if (b[1] == 0x01)
             {
-                gid = (int)b[2];
+                gid = b[2];
             }
             else
             {
-                aid = (int)b[2];
+                aid = b[2];
             }
         }
     }
@@ -416,7 +416,7 @@ namespace GooOnline
 
         public static void Deconstruct(byte[] b, out int aid, out float px, out float py, out float pz, out float ax, out float ay, out float az, out float sx, out float sy, out float sz, out float ny)
         {
-            aid = (int)b[1];
+            aid = b[1];
             px = Packet.FloatFromBytes(b, 2);
             py = Packet.FloatFromBytes(b, 6);
             pz = Packet.FloatFromBytes(b, 10);
@@ -447,17 +447,17 @@ namespace GooOnline
             // in byte 3.
             if (pid != -1)
             {
-                packet[1] = (byte)0x00;
+                packet[1] = 0x00;
                 packet[2] = (byte)pid;
             }
             else if (gid != -1)
             {
-                packet[1] = (byte)0x01;
+                packet[1] = 0x01;
                 packet[2] = (byte)gid;
             }
             else
             {
-                packet[1] = (byte)0x02;
+                packet[1] = 0x02;
                 packet[2] = (byte)aid;
             }
             packet[3] = (byte)said;
@@ -506,7 +506,7 @@ namespace GooOnline
 
         public static void Deconstruct(byte[] pdata, out int aid, out float mass)
         {
-            aid = (int)pdata[1];
+            aid = pdata[1];
             mass = Packet.FloatFromBytes(pdata, 2);
         }
     }
@@ -532,7 +532,7 @@ namespace GooOnline
         }
         public static void Deconstruct(byte[] b, out int s)
         {
-            s = (int)b[1];
+            s = b[1];
         }
     }
 
@@ -556,8 +556,8 @@ namespace GooOnline
 
         public static void Deconstruct(byte[] b, out int mapId, out int myPlayerId)
         {
-            mapId = (int)b[1];
-            myPlayerId = (int)b[2];
+            mapId = b[1];
+            myPlayerId = b[2];
         }
     }
 
@@ -584,15 +584,15 @@ namespace GooOnline
             packet[4] = (byte)cb;
             packet[5] = (byte)id;
             Array.Copy(Packet.FloatToBytes(mass), 0, packet, 6, 4);
-            Array.Copy(uname, 0, packet, 10, (int)uname.Length);
+            Array.Copy(uname, 0, packet, 10, uname.Length);
             return packet;
         }
 
         public static void Deconstruct(byte[] b, out int id, out string nm, out int cr, out int cg, out int cb, out float mass)
         {
-            cr = (int)b[2];
-            cg = (int)b[3];
-            cb = (int)b[4];
+            cr = b[2];
+            cg = b[3];
+            cb = b[4];
             id = b[5];
             mass = Packet.FloatFromBytes(b, 6);
             // The name length is the total minus the 10-byte header.
@@ -633,7 +633,7 @@ namespace GooOnline
             vx = Packet.FloatFromBytes(b, 13);
             vy = Packet.FloatFromBytes(b, 17);
             vz = Packet.FloatFromBytes(b, 21);
-            pid = (int)b[25];
+            pid = b[25];
         }
     }
 
@@ -659,10 +659,10 @@ namespace GooOnline
         }
         public static void Deconstruct(byte[] b, out int pid, out float mx, out float my, out bool jump)
         {
-            jump = (int)b[1] == 1;
+            jump = b[1] == 1;
             mx = Packet.FloatFromBytes(b, 2);
             my = Packet.FloatFromBytes(b, 6);
-            pid = (int)b[10];
+            pid = b[10];
         }
     }
 
@@ -685,8 +685,8 @@ namespace GooOnline
         }
         public static void Deconstruct(byte[] b, out int pid, out int state)
         {
-            pid = (int)b[1];
-            state = (int)b[2];
+            pid = b[1];
+            state = b[2];
         }
     }
 
@@ -707,7 +707,7 @@ namespace GooOnline
             packet[0] = 0x06;
             packet[1] = (byte)packet.Length;
             packet[2] = (byte)pid;
-            Array.Copy(message, 0, packet, 3, (int)message.Length);
+            Array.Copy(message, 0, packet, 3, message.Length);
             return packet;
         }
 
@@ -751,7 +751,7 @@ namespace GooOnline
             py = Packet.FloatFromBytes(b, 5);
             pz = Packet.FloatFromBytes(b, 9);
             mass = Packet.FloatFromBytes(b, 13);
-            self = (int)b[17] == 1;
+            self = b[17] == 1;
             pid = b[18];
             gid = b[19];
         }

@@ -97,7 +97,7 @@ namespace GooOnline
 			// mass, the ray length is multiplied by mass, and a hit distance is divided back by
 			// mass into local units.
 			float dist = zoom * (10f);
-			if (Physics.Raycast(mtransform.position, -cameraTransform.forward, out cameraHit, dist * mass * 1.1f, (int)attractionLayerMask)) {
+			if (Physics.Raycast(mtransform.position, -cameraTransform.forward, out cameraHit, dist * mass * 1.1f, attractionLayerMask)) {
 				// Back the camera off 0.05 from the wall it hit so it does not clip.
 				dist = Mathf.Max(0f, cameraHit.distance - 0.05f) / mass;
 			}
@@ -139,7 +139,7 @@ namespace GooOnline
 			// The first overlapping collider that can be eaten is eaten each frame. Each is either a
 			// drop, an online player or an AI; anything else on the goo layer would have no OnlineAI
 			// and fail.
-			Collider[] cols = Physics.OverlapSphere(mtransform.position, mass * 0.5f, (int)gooLayerMask);
+			Collider[] cols = Physics.OverlapSphere(mtransform.position, mass * 0.5f, gooLayerMask);
 			foreach (Collider col in cols) {
 				GooDrop gd;
 				float gmass = 0f;

@@ -48,14 +48,14 @@ namespace GooOnline
 			aid = -1;
 			
 			if (b[1] == 0) {
-				pid = (int)b[2];
+				pid = b[2];
 			} else if (b[1] == 1) {
-				gid = (int)b[2];
+				gid = b[2];
 			} else {
-				aid = (int)b[2];
+				aid = b[2];
 			}
 			
-			spid = (int)b[3];
+			spid = b[3];
 		}
 	}
 	
@@ -103,9 +103,9 @@ namespace GooOnline
 		
 		public static void Deconstruct(byte[] b, out int aid, out int astate, out int param)
 		{
-			aid = (int)b[1];
-			astate = (int)b[2];
-			param = (int)b[3];
+			aid = b[1];
+			astate = b[2];
+			param = b[3];
 		}
 	}
 	
@@ -143,7 +143,7 @@ namespace GooOnline
 			mx = Packet.FloatFromBytes(b, 13);
 			my = Packet.FloatFromBytes(b, 17);
 			mz = Packet.FloatFromBytes(b, 21);
-			aid = (int)b[25];
+			aid = b[25];
 		}
 	}
 	
@@ -185,14 +185,14 @@ namespace GooOnline
 			aid = -1;
 			
 			if (b[1] == 0) {
-				pid = (int)b[2];
+				pid = b[2];
 			} else if (b[1] == 1) {
-				gid = (int)b[2];
+				gid = b[2];
 			} else {
-				aid = (int)b[2];
+				aid = b[2];
 			}
 			
-			spid = (int)b[3];
+			spid = b[3];
 		}
 	}
 	
@@ -217,7 +217,7 @@ namespace GooOnline
 		
 		public static void Deconstruct(byte[] pdata, out int aid, out float mass)
 		{
-			aid = (int)pdata[1];
+			aid = pdata[1];
 			mass = Packet.FloatFromBytes(pdata, 2);
 		}
 	}
@@ -237,7 +237,7 @@ namespace GooOnline
 		
 		public static void Deconstruct(byte[] pdata, out int mid)
 		{
-			mid = (int)pdata[1];
+			mid = pdata[1];
 		}
 	}
 }

@@ -72,7 +72,7 @@ namespace VelviRix.Lighting
 				float resScale = 1f;
 				// Picks a random 4x4 patch fully inside the screen. ReadPixels reads from the
 				// active render target.
-				Rect random = new Rect(Random.Range(0f, (float)Screen.width * resScale - 4f), Random.Range(0f, (float)Screen.height * resScale - 4f), 4f, 4f);
+				Rect random = new Rect(Random.Range(0f, Screen.width * resScale - 4f), Random.Range(0f, Screen.height * resScale - 4f), 4f, 4f);
 				sampleTexture.ReadPixels(random, 0, 0, false);
 				hasSample = true;
 			}
