@@ -220,10 +220,9 @@ public class OnlineAI : SlimeRenderable
             {
                 if (cjumping) cjumping = false;
             }
-            Vector3 nvelocity = new Vector3(velocity.x, velocity.y, velocity.z);
-            body.velocity = nvelocity;
+            body.velocity = velocity;
             // Only the direction is stored, as a unit vector.
-            this.velocity = nvelocity.normalized;
+            this.velocity = velocity.normalized;
         }
         else
         {

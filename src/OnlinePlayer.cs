@@ -115,9 +115,8 @@ namespace GooOnline
                 {
                     if (cjumping) cjumping = false;
                 }
-                Vector3 nvelocity = new Vector3(velocity.x, velocity.y, velocity.z);
-                body.velocity = nvelocity;
-                this.velocity = nvelocity.normalized;
+                body.velocity = velocity;
+                this.velocity = velocity.normalized;
             }
             else
             {

@@ -96,7 +96,7 @@ namespace GooOnline
 			// At full zoom the boom is 10 units per unit of mass. Because the blob is scaled by
 			// mass, the ray length is multiplied by mass, and a hit distance is divided back by
 			// mass into local units.
-			float dist = zoom * (10f);
+			float dist = zoom * 10f;
 			if (Physics.Raycast(mtransform.position, -cameraTransform.forward, out cameraHit, dist * mass * 1.1f, attractionLayerMask)) {
 				// Back the camera off 0.05 from the wall it hit so it does not clip.
 				dist = Mathf.Max(0f, cameraHit.distance - 0.05f) / mass;
@@ -257,8 +257,7 @@ namespace GooOnline
 					controlsChanged = true;
 				}
 				
-				Vector3 vector = new Vector3(direction.x, direction.y, direction.z);
-				body.velocity = vector;
+				body.velocity = direction;
 				velocity = attractionFinder.normal;
 			} else {
 				Vector3 vector = new Vector3(direction.x, body.velocity.y, direction.z);
