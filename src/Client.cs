@@ -209,7 +209,7 @@ namespace GooOnline {
 			// We've received a full packet, get it
 			byte[] fpacket = new byte[cpacketSize];
 			Array.Copy(recvBytes, fpacket, cpacketSize);
-			int fid = cpacket; // Needed for callParse later
+			int fid = cpacket; // Kept for the switch below, as cpacket is reset first
 			cpacket = -1;
 			cpacketSize = -1;
 			nPacketReceived = 0;
